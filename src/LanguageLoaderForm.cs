@@ -158,7 +158,7 @@ namespace BrariVan.Application.LanguageLoader
 
             var localizationConfigurationSection = RampComponentConfiguration.GetComponentConfiguration("BrariVan.Core.Localization");
             var supportedLanguagesConfigurationSection = localizationConfigurationSection.GetSubsection("SupportedLanguages");
-            var defaultSystemCultureParameter = (StringConfigurationParameter)supportedLanguagesConfigurationSection.GetParameter("defaultLanguage");
+            var defaultLanguageParameter = (StringConfigurationParameter)supportedLanguagesConfigurationSection.GetParameter("defaultLanguage");
 
             ConfigurationSection englishLanguageConfigurationSection = supportedLanguagesConfigurationSection.GetSubsection("English");
             // Language sections are keyed by the English culture name, for example "French
@@ -196,9 +196,9 @@ namespace BrariVan.Application.LanguageLoader
                 }
             }
 
-            if (defaultSystemCultureParameter.Value != englishLanguageName)
+            if (defaultLanguageParameter.Value != englishLanguageName)
             {
-                defaultSystemCultureParameter.Value = englishLanguageName;
+                defaultLanguageParameter.Value = englishLanguageName;
             }
 
             RampComponentConfiguration.SaveComponentConfiguration("BrariVan.Core.Localization", localizationConfigurationSection);
